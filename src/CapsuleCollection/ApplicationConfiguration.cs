@@ -9,7 +9,9 @@ namespace CapsuleCollection
             // Must run before any form or control is created.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }
