@@ -30,10 +30,11 @@ public class BootScreen : Form
         };
 
         Rectangle screen = Screen.PrimaryScreen.Bounds;
-        // Centred on the primary screen, not on the form: the form's origin is the virtual
-        // screen's, which can be negative when monitors sit left of or above the primary.
-        _pictureBox.Left = screen.Left + (screen.Width - _pictureBox.Width) / 2;
-        _pictureBox.Top = screen.Top + (screen.Height - _pictureBox.Height) / 2;
+        // Centred on the primary screen, not on the form. The picture's position is in the form's
+        // coordinates, whose origin is the virtual screen's; that origin is negative when monitors
+        // sit left of or above the primary, so it is taken off.
+        _pictureBox.Left = screen.Left - this.Left + (screen.Width - _pictureBox.Width) / 2;
+        _pictureBox.Top = screen.Top - this.Top + (screen.Height - _pictureBox.Height) / 2;
 
         string bootPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "splash.png");
         if (File.Exists(bootPath))

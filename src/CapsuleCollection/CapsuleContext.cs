@@ -222,9 +222,6 @@ namespace CapsuleCollection
                             bootScreen.Close();
                         }
                         catch { }
-                        // Cleared when the boot screen closes, not when the game exits, so it is
-                        // false even while the game is still running.
-                        _isGameRunning = false;
                     }, null);
                 });
             }
