@@ -56,6 +56,8 @@ namespace CapsuleCollection.Tests
 
             Stopwatch watch = Stopwatch.StartNew();
             using (var splash = new SplashForm(Path.Combine(SplashPath, "missing.png"), 300))
+            // Closes a splash that would not close itself, so the test fails rather than hangs.
+            using (new System.Threading.Timer(_ => splash.BeginInvoke(new Action(splash.Close)), null, 5000, Timeout.Infinite))
             {
                 splash.ShowDialog();
                 Assert.Equal("Capsule Collection Loading...", splash.Controls.OfType<Label>().Single().Text);
