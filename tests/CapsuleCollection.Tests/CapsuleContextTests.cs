@@ -21,8 +21,7 @@ namespace CapsuleCollection.Tests
             _trayIcon = Support.Get<NotifyIcon>(_context, "_trayIcon");
             Directory.CreateDirectory(_folder);
             // The launch posts its UI work here, as Main captures it for the program.
-            typeof(CapsuleContext).Assembly.GetType("CapsuleCollection.Program")!.GetField("UIContext")!
-                .SetValue(null, new WindowsFormsSynchronizationContext());
+            Support.Program.GetField("UIContext")!.SetValue(null, new WindowsFormsSynchronizationContext());
         }
 
         public void Dispose()
@@ -115,13 +114,12 @@ namespace CapsuleCollection.Tests
         public void LaunchStartsNothingWhileGameOfThatNameRuns()
         {
             string name = "cc" + Environment.TickCount % 100000;
-            string running = Path.Combine(_folder, "running");
-            Directory.CreateDirectory(running);
-            File.Copy("/bin/sleep", Path.Combine(running, name));
-            Chmod(Path.Combine(running, name));
+            string running = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "running")).FullName, name);
+            File.Copy("/bin/sleep", running);
+            Chmod(running);
             string game = WriteGame(name, "touch started.txt\n");
 
-            using (Process other = Process.Start(Path.Combine(running, name), "10"))
+            using (Process other = Process.Start(running, "10"))
             {
                 var boot = new BootScreen();
                 boot.Show();

@@ -32,8 +32,7 @@ namespace CapsuleCollection.Tests
                 holder.Start();
                 held.Wait();
 
-                MethodInfo main = typeof(CapsuleContext).Assembly.GetType("CapsuleCollection.Program")!
-                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
+                MethodInfo main = Support.Program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
                 var copy = new Thread(() => main.Invoke(null, null)) { IsBackground = true };
                 copy.SetApartmentState(ApartmentState.STA);
                 copy.Start();

@@ -18,6 +18,8 @@ namespace CapsuleCollection.Tests
     {
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
+        public static readonly Type Program = typeof(CapsuleContext).Assembly.GetType("CapsuleCollection.Program")!;
+
         public static object? Call(object target, string name, params object?[] args)
         {
             return target.GetType().GetMethod(name, Members)!.Invoke(target, args);
