@@ -9,6 +9,7 @@ using System.Windows.Forms;
 public class SplashForm : Form
 {
     private System.Windows.Forms.Timer _closeTimer;
+    private Image? _image;
 
     public SplashForm(string imagePath, int durationMs = 10000)
     {
@@ -29,8 +30,9 @@ public class SplashForm : Form
 
         if (File.Exists(imagePath))
         {
-            // We do not use a 'using' block here. Instead, we assign it to the PictureBox.
-            pb.Image = Image.FromFile(imagePath);
+            // No 'using' block: the PictureBox shows it until the form is disposed, which disposes it.
+            _image = Image.FromFile(imagePath);
+            pb.Image = _image;
         }
         else
         {
@@ -67,7 +69,8 @@ public class SplashForm : Form
         // Dispose the timer and call the base class
         if (disposing && _closeTimer != null)
         {
-            // The image assigned to the PictureBox is not disposed here.
+            // The PictureBox does not own its image, so it is disposed here.
+            _image?.Dispose();
             _closeTimer.Dispose();
         }
         base.Dispose(disposing);
