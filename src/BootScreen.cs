@@ -39,12 +39,7 @@ public class BootScreen : Form
         string bootPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "splash.png");
         if (File.Exists(bootPath))
         {
-            // The image is loaded twice; the first Bitmap is disposed straight away and only the
-            // FromFile copy stays on the PictureBox.
-            using (new Bitmap(bootPath))
-            {
-                _pictureBox.Image = Image.FromFile(bootPath);
-            }
+            _pictureBox.Image = Image.FromFile(bootPath);
         }
 
         this.Controls.Add(_pictureBox);
